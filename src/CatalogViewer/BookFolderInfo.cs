@@ -1,16 +1,12 @@
-using Common;
-using Common.Tasks;
 using System.IO;
-using Common.UI.Converters;
-using System.Xml.Serialization;
 
 namespace CatalogViewer
 {
     public class BookFolderInfo : BookFileInfo
     {
-        protected override string GetFileName()
+        protected override string GetFileName(bool isFile)
         {
-            return Path.GetFileName(_uri.LocalPath);
+            return Path.GetFileName(Uri.LocalPath);
         }
     }
 }

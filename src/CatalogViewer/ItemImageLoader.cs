@@ -215,7 +215,7 @@ namespace CatalogViewer
                     bi.BeginInit();
                     bi.CacheOption = BitmapCacheOption.OnLoad;
                     bi.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                    bi.UriSource = new Uri(thumb_path, UriKind.Relative);
+                    bi.UriSource = new Uri(thumb_path, UriKind.Absolute);
                     bi.EndInit();
                     bi.Freeze();
 

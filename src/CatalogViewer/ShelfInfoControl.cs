@@ -14,12 +14,12 @@ namespace CatalogViewer
     /// </summary>
     public partial class ShelfInfoControl : UserControl
     {
-        private ShelfListItem _Item;
-        public ShelfListItem Item { get { return _Item; } set { _Item = value; Update(); } }
-        public Action<ShelfListItem> Opened { get; set; }
-        public Action<ShelfListItem> Updated { get; set; }
-        public Action<ShelfListItem> Edited { get; set; }
-        public Action<ShelfListItem> Deleted { get; set; }
+        private NorreVo.Shelf.ShelfListItem _Item;
+        public NorreVo.Shelf.ShelfListItem Item { get { return _Item; } set { _Item = value; Update(); } }
+        public Action<NorreVo.Shelf.ShelfListItem> Opened { get; set; }
+        public Action<NorreVo.Shelf.ShelfListItem> Updated { get; set; }
+        public Action<NorreVo.Shelf.ShelfListItem> Edited { get; set; }
+        public Action<NorreVo.Shelf.ShelfListItem> Deleted { get; set; }
 
         public bool IsEditing { get { return (NameEdit.Visibility == Visibility.Visible && NameEdit.IsFocused); } }
 

@@ -86,7 +86,7 @@ namespace CatalogViewer
                 p = Config.v.ThumbnailDirectoryPath + @"\" + id + "-L.jpg";
             }
 
-            var uri = new Uri(p, UriKind.Relative);
+            var uri = new Uri(p, UriKind.Absolute);
             bool need = true;
 
             if (null != this.Image.Source)

@@ -47,15 +47,4 @@ namespace Common
     /// The method that will handle the password required event.
     /// </summary>
     public delegate void PasswordRequiredHandler(object sender, PasswordRequiredEventArgs e);
-
-    /// <summary>
-    /// Provides access to the native method.
-    /// </summary>
-    [System.Security.SuppressUnmanagedCodeSecurity]
-    internal static class SafeNativeMethods
-    {
-        /// <summary>Performs a natural order numeric comparison.</summary>
-        [DllImport("shlwapi.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode)]
-        public static extern int StrCmpLogicalW(String psz1, String psz2);
-    }
 }
