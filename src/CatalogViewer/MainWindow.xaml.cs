@@ -312,13 +312,21 @@ namespace CatalogViewer
         /// </summary>
         private void UpdateShelf(NorreVo.Shelf.ShelfListItem target)
         {
+            this.ScanShelf(target, false, this.ShelfUpdated);
+        }
+
+        /// <summary>
+        /// 本棚の本を UI スレッドの外で探し、終わったら UI スレッドで done を呼ぶ
+        /// </summary>
+        private void ScanShelf(NorreVo.Shelf.ShelfListItem target, bool useCache, Action<NorreVo.Shelf.ShelfListItem, BookManager> done)
+        {
             Config.v.BookNameRule = target.BookNameRule;
             UiResource.Init();
             this.BeginWait();
 
             var scan = new BookManager();
-            Task.Run(() => scan.Init(target.Uri.Uri, false, target.UpdateDateTime, target.ID, target.SortMode, target.BoxingRule, target.SupportVirtualArchive))
-                .ContinueWith(t => this.ShelfUpdated(target, scan), TaskScheduler.FromCurrentSynchronizationContext());
+            Task.Run(() => scan.Init(target.Uri.Uri, useCache, target.UpdateDateTime, target.ID, target.SortMode, target.BoxingRule, target.SupportVirtualArchive))
+                .ContinueWith(t => done(target, scan), TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private void ShelfUpdated(NorreVo.Shelf.ShelfListItem target, BookManager scan)
@@ -372,16 +380,8 @@ namespace CatalogViewer
 
         private void LoadCatalog()
         {
-            var target = this.shelf;
             this.ClearCatalog();
-
-            Config.v.BookNameRule = target.BookNameRule;
-            UiResource.Init();
-            this.BeginWait();
-
-            var newManager = new BookManager();
-            Task.Run(() => newManager.Init(target.Uri.Uri, true, target.UpdateDateTime, target.ID, target.SortMode, target.BoxingRule, target.SupportVirtualArchive))
-                .ContinueWith(t => this.CatalogLoaded(target, newManager), TaskScheduler.FromCurrentSynchronizationContext());
+            this.ScanShelf(this.shelf, true, this.CatalogLoaded);
         }
 
         private void CatalogLoaded(NorreVo.Shelf.ShelfListItem target, BookManager newManager)
