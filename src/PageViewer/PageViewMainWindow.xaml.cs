@@ -31,6 +31,9 @@ namespace PageViewer
         public Action<CatalogItem> CoverChanged;
 
         private readonly TapAssign tapAssign = new TapAssign();
+        // シングルクリックのコマンドは、ダブルクリックの時間が過ぎてから実行する
+        private readonly System.Windows.Threading.DispatcherTimer tapTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(System.Windows.Forms.SystemInformation.DoubleClickTime) };
+        private TapCommands pendingTap;
         private readonly PageViewMainWindowViewModel viewModel = new PageViewMainWindowViewModel();
 
         // 開いている本と、その前後の本
@@ -74,6 +77,8 @@ namespace PageViewer
 
             FileList.PageChanged = page => MoveTo(page, false);
             CoverEdit.Closed = CoverEdit_Closed;
+            tapTimer.Tick += (s, e) => { tapTimer.Stop(); ExecuteCommand(pendingTap); };
+            Closed += (s, e) => tapTimer.Stop();
         }
 
         // books[index] を page ページから開く。ほかの本は前後の本になる
@@ -512,7 +517,16 @@ namespace PageViewer
         private void PageArea_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             Point p = e.GetPosition(PageArea);
-            ExecuteCommand(tapAssign.GetCommand(p.X, p.Y, PageArea.ActualWidth, PageArea.ActualHeight, e.ClickCount == 2));
+            tapTimer.Stop();
+            pendingTap = tapAssign.GetCommand(p.X, p.Y, PageArea.ActualWidth, PageArea.ActualHeight, e.ClickCount == 2);
+            if (e.ClickCount == 2)
+            {
+                ExecuteCommand(pendingTap);
+            }
+            else
+            {
+                tapTimer.Start();
+            }
             e.Handled = true;
         }
 
