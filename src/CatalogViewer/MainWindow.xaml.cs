@@ -889,13 +889,10 @@ namespace CatalogViewer
             this.bookInfo.UseExtarnalViewer = !string.IsNullOrEmpty(Config.nv.ExternalViewerPath);
             this.bookInfo.Item = item;
 
-            // 吹き出しのしっぽを選ばれた本の真下に（一行に一冊も入らない幅では計算できない）
-            if (this.panel.ViewportWidth >= this.panel.ItemSize.Width)
-            {
-                Thickness tail = this.bookInfo.BalloonTail.Margin;
-                double left = this.panel.CalcBalloonHorizontalPosition(this.CatalogList.SelectedIndex) - this.bookInfo.BalloonTail.Data.Bounds.Width / 2;
-                this.bookInfo.BalloonTail.Margin = new Thickness(Math.Max(0, left), tail.Top, tail.Right, tail.Bottom);
-            }
+            // 吹き出しのしっぽを選ばれた本の真下に
+            Thickness tail = this.bookInfo.BalloonTail.Margin;
+            double left = this.panel.CalcBalloonHorizontalPosition(this.CatalogList.SelectedIndex) - this.bookInfo.BalloonTail.Data.Bounds.Width / 2;
+            this.bookInfo.BalloonTail.Margin = new Thickness(Math.Max(0, left), tail.Top, tail.Right, tail.Bottom);
 
             this.panel.InsertControl = this.bookInfo;
             this.panel.InvalidateMeasure();

@@ -16,9 +16,9 @@ namespace Common
         public static void Load()
         {
             var dic = new Dictionary<string, BookDBEntry>();
+            string path = Config.v.BookDBFilePath;
             try
             {
-                string path = Config.v.BookDBFilePath;
                 if (path != null && File.Exists(path))
                 {
                     List<BookDBEntry> list;
@@ -38,6 +38,8 @@ namespace Common
             {
                 SysLog.WriteError(typeof(BookDB), ex.ToString(), "Load");
                 dic.Clear();
+                // 読めなかったファイルは次の保存で消えないように残す
+                try { File.Copy(path, path + ".broken", true); } catch { }
             }
 
             lock (lockObject)

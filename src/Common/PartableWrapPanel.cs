@@ -117,7 +117,7 @@ namespace Common
             else
             {
                 item_size = ContainerSizeForIndex(0);
-                int one_line_count = (int)(LastAvailableSize.Width / item_size.Width);
+                int one_line_count = Math.Max(1, (int)(LastAvailableSize.Width / item_size.Width));
                 int index = item_index % one_line_count;
                 var slice = 0.0d;
                 if (one_line_count > 1)
@@ -132,7 +132,7 @@ namespace Common
         {
             if (item_index < 0) { return 0; }
             var item_size = ContainerSizeForIndex(0);
-            int one_line_count = ItemStretch ? 1 : (int)(LastAvailableSize.Width / item_size.Width);
+            int one_line_count = ItemStretch ? 1 : Math.Max(1, (int)(LastAvailableSize.Width / item_size.Width));
             var line = item_index / one_line_count;
             return line * item_size.Height;
         }
@@ -496,7 +496,11 @@ namespace Common
                 }
                 return panelSize;
             }
-            catch { return new Size(); }
+            catch (Exception ex)
+            {
+                SysLog.WriteError(this, ex.ToString(), "MeasureOverride");
+                return new Size();
+            }
         }
 
         protected override Size ArrangeOverride(Size finalSize)
@@ -526,8 +530,9 @@ namespace Common
                 }
                 ArrangeInsertControl();
             }
-            catch
+            catch (Exception ex)
             {
+                SysLog.WriteError(this, ex.ToString(), "ArrangeOverride");
             }
             return finalSize;
         }

@@ -14,7 +14,7 @@ namespace Common
         public string Value
         {
             get { return Uri == null ? null : Uri.OriginalString; }
-            set { Uri = string.IsNullOrEmpty(value) ? null : new Uri(value); }
+            set { Uri = string.IsNullOrEmpty(value) ? null : new Uri(value, UriKind.RelativeOrAbsolute); }
         }
 
         public XmlUri()

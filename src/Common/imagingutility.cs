@@ -58,10 +58,11 @@ namespace Common
 				default:
 					return;
 			}
-			var fs = new FileStream(temp_filename, FileMode.Create);
-			encoder.Frames.Add(BitmapFrame.Create(source));
-			encoder.Save(fs);
-			fs.Dispose();
+			using (var fs = new FileStream(temp_filename, FileMode.Create))
+			{
+				encoder.Frames.Add(BitmapFrame.Create(source));
+				encoder.Save(fs);
+			}
 			if (File.Exists(filename))
 				File.Delete(filename);
 			File.Move(temp_filename, filename);
@@ -225,27 +226,33 @@ namespace Common
 			try
 			{
 				var dir = new DirectoryInfo(dirname);
-				foreach (var file in dir.GetFiles())
+				foreach (var file in dir.GetFiles().OrderBy(p => p.Name, new NaturalComparer()))
 				{
 					if (string.Equals(file.Extension, ".jpg", StringComparison.OrdinalIgnoreCase) || string.Equals(file.Extension, ".jpeg", StringComparison.OrdinalIgnoreCase) || string.Equals(file.Extension, ".png", StringComparison.OrdinalIgnoreCase))
 					{
-						using (var stream = File.OpenRead(file.FullName))
+						try
 						{
-							using (var dst = new MemoryStream())
+							using (var stream = File.OpenRead(file.FullName))
 							{
-								stream.CopyTo(dst);
-								dst.Seek(0, SeekOrigin.Begin);
+								using (var dst = new MemoryStream())
+								{
+									stream.CopyTo(dst);
+									dst.Seek(0, SeekOrigin.Begin);
 
-								var bmp = new BitmapImage();
-								bmp.BeginInit();
-								if (max_width > 0)
-									bmp.DecodePixelWidth = max_width;
-								bmp.CacheOption = BitmapCacheOption.OnLoad;
-								bmp.StreamSource = dst;
-								bmp.EndInit();
-								bmp.Freeze();
-								return bmp;
+									var bmp = new BitmapImage();
+									bmp.BeginInit();
+									if (max_width > 0)
+										bmp.DecodePixelWidth = max_width;
+									bmp.CacheOption = BitmapCacheOption.OnLoad;
+									bmp.StreamSource = dst;
+									bmp.EndInit();
+									bmp.Freeze();
+									return bmp;
+								}
 							}
+						}
+						catch
+						{
 						}
 					}
 				}

@@ -52,6 +52,27 @@ namespace NorreVo.Tests
         }
 
         [Fact]
+        public void UnreadableBookDBIsKeptWhenSaving()
+        {
+            string path = Config.v.BookDBFilePath;
+            File.WriteAllText(path, "<壊れた");
+            BookDB.Load();
+            BookDB.GetOrCreate(Scan(Path.Combine(TestEnvironment.NewFolder(), "c.zip")));
+            BookDB.Save();
+            Assert.Contains(Directory.GetFiles(Path.GetDirectoryName(path)), f => File.ReadAllText(f) == "<壊れた");
+        }
+
+        [Fact]
+        public void RelativeUriSurvivesXml()
+        {
+            var xs = new XmlSerializer(typeof(XmlUri));
+            var sw = new StringWriter();
+            xs.Serialize(sw, (XmlUri)new Uri("本棚/a.zip", UriKind.Relative));
+            var loaded = (XmlUri)xs.Deserialize(new StringReader(sw.ToString()));
+            Assert.Equal("本棚/a.zip", loaded.Uri.OriginalString);
+        }
+
+        [Fact]
         public void ConfigSurvivesSaveAndLoad()
         {
             Config.nv.DebugLog = true;
