@@ -69,6 +69,7 @@ namespace CatalogViewer {
 
         virtual protected void Dispose(bool disposing) {
             if(disposing) {
+                mutex.WaitOne();
                 mutex.ReleaseMutex();
                 mutex.Close();
             }
@@ -263,9 +264,9 @@ namespace CatalogViewer {
             return null;
         }
 
-        public void DeleteShelfCache(Uri root_uri) {
+        public void DeleteShelfCache(Guid guid) {
             try{
-            string file_name = Uri.EscapeDataString(root_uri.AbsoluteUri) + ".xml";
+            string file_name = guid.ToString() + ".xml";
             System.IO.File.Delete(Common.Config.v.ShelfCacheFilePath + "\\" + file_name);
             } catch{}
         }

@@ -186,6 +186,8 @@ namespace CatalogViewer
                     Message = " " + Resources.NewItem + " ";
                     MessageVisible = Visibility.Visible;
                 }
+                else
+                    MessageVisible = Visibility.Collapsed;
             }
             else if (DBEntry.Bookmark + 2 < DBEntry.TotalPages && DBEntry.TotalPages > 0)
             {

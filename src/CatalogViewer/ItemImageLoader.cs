@@ -22,6 +22,8 @@ namespace CatalogViewer
         private BitmapImage ErrorBI;
         private readonly List<CallbackableRequester> itemList2 = new List<CallbackableRequester>();
         private volatile bool stopped = true; 
+        private volatile bool disposed;
+        private readonly Task[] workers = new Task[thread_count];
         
         public ItemImageLoader()
         {
@@ -32,13 +34,14 @@ namespace CatalogViewer
                 {
                     ErrorIconSource = new MemoryStream();
                     stream.CopyTo(ErrorIconSource);
+                    ErrorIconSource.Position = 0;
                 }
             }
 
             for (int i = 0; i < thread_count; i++)
             {
                 int id = i;
-                Task.Run(() => { Proc(id); });
+                workers[i] = Task.Run(() => { Proc(id); });
             }
         }
 
@@ -47,6 +50,9 @@ namespace CatalogViewer
         {
             if (disposing)
             {
+                disposed = true;
+                Task.WaitAll(workers);
+                mutex.WaitOne();
                 mutex.ReleaseMutex();
                 mutex.Close();
             }
@@ -136,7 +142,7 @@ namespace CatalogViewer
 
         void Proc(int threadid)
         {
-            while (true)
+            while (!disposed)
             {
                 if (paused || stopped)
                 {
@@ -270,6 +276,7 @@ namespace CatalogViewer
                 catch
                 {
                     Thread.Sleep(1000);
+                    throw;
                 }
             }
 
@@ -284,6 +291,9 @@ namespace CatalogViewer
 
             lock (GetErrorImageLockObject)
             {
+                if (ErrorBI != null)
+                    return ErrorBI;
+
                 var bi = new BitmapImage();
                 bi.BeginInit();
                 bi.DecodePixelWidth = width;

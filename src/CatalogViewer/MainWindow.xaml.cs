@@ -332,6 +332,7 @@ namespace CatalogViewer
         private void ShelfUpdated(NorreVo.Shelf.ShelfListItem target, BookManager scan)
         {
             this.EndWait();
+            scan.Dispose();
             if (scan.ErrorOccurred)
             {
                 MessageBox.Show(this, scan.ErrorMes, Res.ErrorTitle, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -416,6 +417,7 @@ namespace CatalogViewer
             if (this.manager != null)
             {
                 this.viewSource.Filter -= this.manager.FilterEventHandler;
+                this.manager.Dispose();
                 this.manager = null;
             }
             this.items.Clear();
@@ -976,7 +978,7 @@ namespace CatalogViewer
         {
             try
             {
-                Process.Start(new ProcessStartInfo(Config.nv.ExternalViewerPath, "\"" + uri.LocalPath + "\""));
+                Process.Start(new ProcessStartInfo(Config.nv.ExternalViewerPath, "\"" + uri.LocalPath + "\""))?.Dispose();
             }
             catch (Exception ex)
             {

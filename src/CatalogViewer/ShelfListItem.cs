@@ -88,7 +88,7 @@ namespace CatalogViewer
             }
         }
 
-        public string ToString()
+        public override string ToString()
         {
             StringBuilder buff = new StringBuilder();
 

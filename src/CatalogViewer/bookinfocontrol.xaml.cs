@@ -18,6 +18,7 @@ namespace CatalogViewer
     {
         Uri _uri;
         BookDBEntry _db;
+        bool _exViewer;
         CatalogItem _item;
 
         public Uri Uri
@@ -160,6 +161,7 @@ namespace CatalogViewer
                 this.UnboxingButton.Visibility = Visibility.Hidden;
                 this.ExtractBoxButton.Visibility = Visibility.Hidden;
                 this.URI.Visibility = Visibility.Visible;
+                this.SetExViewer(this._exViewer);
 
                 if (item.IsBoxMember == true)
                 {
@@ -222,6 +224,7 @@ namespace CatalogViewer
         {
             if (u == null)
             {
+                this._uri = null;
                 this.URI.Text = null;
                 return;
             }
@@ -278,6 +281,7 @@ namespace CatalogViewer
 
         private void SetExViewer(bool enable)
         {
+            this._exViewer = enable;
             if (enable == true)
             {
                 this.StartExViewer.Visibility = System.Windows.Visibility.Visible;
