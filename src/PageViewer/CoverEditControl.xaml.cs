@@ -81,6 +81,7 @@ namespace PageViewer {
                     if (this.Closed != null) {
                         this.Closed(true);
                     }
+                    return;
                 }
             }catch{
                 // pass
@@ -127,11 +128,13 @@ namespace PageViewer {
         void SaveFile( BitmapImage bi2, String path) {
             BitmapEncoder jpgencoder = new JpegBitmapEncoder();
             try {
-                FileStream fs = new FileStream(path, FileMode.Create);
-                jpgencoder.Frames.Add( BitmapFrame.Create( bi2, null, null, null ) );
-                jpgencoder.Save( fs );
-                fs.Dispose();
-            }catch{}
+                using (FileStream fs = new FileStream(path, FileMode.Create)) {
+                    jpgencoder.Frames.Add( BitmapFrame.Create( bi2, null, null, null ) );
+                    jpgencoder.Save( fs );
+                }
+            }catch{
+                throw;
+            }
         }
     }
 }

@@ -41,6 +41,7 @@ namespace PageViewer {
                     return;
                 }
             }
+            this.selwrite = false;
         }
 
         private void FileList_SelectionChanged(object sender, SelectionChangedEventArgs e) {

@@ -240,16 +240,22 @@ namespace PageViewer
             {
                 MemoryStream ms = null;
                 rar.Open();
-                while (rar.ReadHeader())
+                try
                 {
-                    if (rar.CurrentFile.FileName == name)
+                    while (rar.ReadHeader())
                     {
-                        ms = rar.ExtractToMemoryStream();
-                        break;
+                        if (rar.CurrentFile.FileName == name)
+                        {
+                            ms = rar.ExtractToMemoryStream();
+                            break;
+                        }
+                        rar.Skip();
                     }
-                    rar.Skip();
                 }
-                rar.Close();
+                finally
+                {
+                    rar.Close();
+                }
                 return ms;
             }
 
