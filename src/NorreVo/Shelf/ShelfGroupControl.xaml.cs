@@ -452,6 +452,7 @@ namespace NorreVo.Shelf
 				{
 					this.StopPressAnimation();
 					this.DDComplete();
+					this._MDPhase = 0;
 				}
 			}
 			else if (this._MDPhase == 2)
@@ -476,6 +477,7 @@ namespace NorreVo.Shelf
 					int index = this.ShelfPanel.Children.IndexOf(this._MDItem);
 					this.ShelfPanel.Children.RemoveAt(index);
 					this.GroupData.Items.RemoveAt(index);
+					this.ApplyGroupName();
 				};
 
 				ShelfItemControl ctrl = new ShelfItemControl();
@@ -575,6 +577,7 @@ namespace NorreVo.Shelf
 			ShelfItemControl item = this.GenShelfItemControl(src);
 			this.GroupData.Items.Add(src);
 			this.ShelfPanel.Children.Add(item);
+			this.ApplyGroupName();
 
 			ddItem.Accepted.Invoke();
 		}

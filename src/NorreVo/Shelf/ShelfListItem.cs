@@ -163,7 +163,7 @@ namespace NorreVo.Shelf
 			}
 		}
 
-		public string ToString()
+		public override string ToString()
 		{
 			StringBuilder sb = new StringBuilder();
 
