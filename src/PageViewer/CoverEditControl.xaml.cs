@@ -127,13 +127,9 @@ namespace PageViewer {
         }
         void SaveFile( BitmapImage bi2, String path) {
             BitmapEncoder jpgencoder = new JpegBitmapEncoder();
-            try {
-                using (FileStream fs = new FileStream(path, FileMode.Create)) {
-                    jpgencoder.Frames.Add( BitmapFrame.Create( bi2, null, null, null ) );
-                    jpgencoder.Save( fs );
-                }
-            }catch{
-                throw;
+            using (FileStream fs = new FileStream(path, FileMode.Create)) {
+                jpgencoder.Frames.Add( BitmapFrame.Create( bi2, null, null, null ) );
+                jpgencoder.Save( fs );
             }
         }
     }
