@@ -10,37 +10,37 @@ namespace Common
             BG.Visibility = Visibility.Collapsed;
         }
 
-        List<int> wlist = new List<int>();
+        List<int> waitKeys = new List<int>();
 
         public void Wait()
         {
-            wlist.Clear();
+            waitKeys.Clear();
             Show();
         }
 
         public void Cancel()
         {
-            wlist.Clear();
+            waitKeys.Clear();
             Hide();
         }
 
         public void Wait(int key)
         {
-            wlist.Clear();
-            wlist.Add(key);
+            waitKeys.Clear();
+            waitKeys.Add(key);
             Show();
         }
 
         public void WaitAdd(int key)
         {
-            wlist.Add(key);
+            waitKeys.Add(key);
             Show();
         }
 
         public void Release(int key)
         {
-            wlist.Remove(key);
-            if(wlist.Count == 0)
+            waitKeys.Remove(key);
+            if(waitKeys.Count == 0)
             {
                 Hide();
             }

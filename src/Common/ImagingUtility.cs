@@ -23,16 +23,9 @@ namespace Common
 
 		public static BitmapSource EncodedStreamToBitmap(Stream stream)
 		{
-			try
-			{
-				var bitmap = new WriteableBitmap(BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.Default).Frames[0]);
-				bitmap.Freeze();
-				return bitmap;
-			}
-			catch
-			{
-				throw;
-			}
+			var bitmap = new WriteableBitmap(BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.Default).Frames[0]);
+			bitmap.Freeze();
+			return bitmap;
 		}
 		public static void SaveBitmap(BitmapSource source, string filename, FileFromat format = FileFromat.JPEG)
 		{
@@ -217,7 +210,6 @@ namespace Common
 				bmp.Freeze();
 				break;
 			}
-			rar = null;
 			return bmp;
 		}
 

@@ -19,7 +19,6 @@ namespace Common
             public ChildGenerator(PartableWrapPanel owner)
             {
                 _owner = owner;
-                int count = owner.InternalChildren.Count;
                 _generator = owner.ItemContainerGenerator;
             }
 
@@ -279,11 +278,11 @@ namespace Common
         {
             get
             {
-                return prevSize;
+                return itemSize;
             }
             set
             {
-                prevSize = value;
+                itemSize = value;
             }
         }
 
@@ -549,11 +548,11 @@ namespace Common
 
         private Size ContainerSizeForIndex(int index)
         {
-            return prevSize;
+            return itemSize;
         }
         private Dictionary<int, Rect> containerLayouts = new Dictionary<int, Rect>();
 
-        Size prevSize = new Size(160, 170);
+        Size itemSize = new Size(160, 170);
 
         protected override void OnItemsChanged(object sender, ItemsChangedEventArgs args)
         {

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace Common
 {
     /// <summary>
-    /// WaitControl.xaml 的交互逻辑
+    /// WaitControl.xaml の相互作用ロジック
     /// </summary>
     public partial class WaitControl : UserControl
     {
