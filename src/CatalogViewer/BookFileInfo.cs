@@ -97,7 +97,7 @@ namespace CatalogViewer {
         public void SetUri(Uri arg_uri, bool is_file) {
             Uri         = arg_uri;
 
-            var Keywords = new List<string>();
+            var keywords = new List<string>();
             if (Common.Config.v.BookNameRule == BookNameRule.FolderFileName) {
                 string fold_path = GetFolderName();
                 string file_path = GetFileName(is_file);
@@ -110,13 +110,13 @@ namespace CatalogViewer {
                 string title = "";
                 string title_ren = "";
 
-                Common.BookUtility.GetBookInfoByFileName(fold_path, ref title, ref author, Keywords);
-                Common.BookUtility.GetBookInfoByFileName(file_path, ref title_ren, ref author_ren, Keywords);
+                Common.BookUtility.GetBookInfoByFileName(fold_path, ref title, ref author, keywords);
+                Common.BookUtility.GetBookInfoByFileName(file_path, ref title_ren, ref author_ren, keywords);
 
                 if (author.Length > 0) {
                     Author = author;
                     if (author_ren.Length > 0) {
-                        Keywords.Add(author_ren);
+                        keywords.Add(author_ren);
                     }
                 } else {
                     Author = author_ren;
@@ -129,21 +129,21 @@ namespace CatalogViewer {
                     Title = title_ren;
                 }
 
-                this.Keywords = Keywords;
+                this.Keywords = keywords;
             } else {
                 FileName = GetFileName(is_file);
                 
                 string author = "";
                 string title = "";
 
-                Common.BookUtility.GetBookInfoByFileName(FileName, ref title, ref author, Keywords);
+                Common.BookUtility.GetBookInfoByFileName(FileName, ref title, ref author, keywords);
 
                 Author   = author ;
                 Title    = title  ;
-                this.Keywords = Keywords;
+                this.Keywords = keywords;
             }
             
-            foreach (var k in Keywords) {
+            foreach (var k in keywords) {
                 string date = Common.BookUtility.ConvertYear2(k);
                 if (date != null) {
                     IssueDate = date;

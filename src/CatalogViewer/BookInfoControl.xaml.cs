@@ -92,10 +92,10 @@ namespace CatalogViewer
 
             if (null != this.Image.Source)
             {
-                var path = (this.Image.Source as BitmapImage);
-                if (null != path)
+                var bitmap = this.Image.Source as BitmapImage;
+                if (null != bitmap)
                 {
-                    if (path.UriSource.Equals(uri))
+                    if (bitmap.UriSource.Equals(uri))
                     {
                         need = false;
                     }
@@ -147,7 +147,7 @@ namespace CatalogViewer
                 this.OpenFolderButton.Visibility = Visibility.Hidden;
                 this.URI.Visibility = Visibility.Hidden;
                 this.State.Text = "";
-                this.Series.Text = string.Format("📦 解除");
+                this.Series.Text = "📦 解除";
 
                 this.ContinueButton.Visibility = Visibility.Hidden;
                 this.StartButton.Visibility = Visibility.Hidden;

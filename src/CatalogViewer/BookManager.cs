@@ -147,7 +147,6 @@ namespace CatalogViewer {
                 var sorted_item = AllFileList.OrderBy(a=>a.Author).ThenBy(a=>a.Series).ThenBy(a=>a.Volume);
                 int sortindex = 0;
                 {
-                    sortindex = 0;
                     var list0 = new List<CatalogItem>(AllFileList.Count);
                     foreach(var it in sorted_item) {
                         it.Index = sortindex++;

@@ -224,8 +224,8 @@ namespace CatalogViewer
 
                 if (apply_maskbit)
                 {
-                    MaskBits &= (MaskBit)(~0x00FF0000);
-                    MaskBits |= (MaskBit)(0x00010000 << DBEntry.Rating);
+                    MaskBits &= ~MaskBit.Rating_Bits;
+                    MaskBits |= (MaskBit)((int)MaskBit.Rating_0 << DBEntry.Rating);
                 }
             }
             else
@@ -234,7 +234,7 @@ namespace CatalogViewer
 
                 if (apply_maskbit)
                 {
-                    MaskBits &= (MaskBit)(~0x00FF0000);
+                    MaskBits &= ~MaskBit.Rating_Bits;
                     MaskBits |= MaskBit.Rating_0;
                 }
             }
@@ -248,8 +248,8 @@ namespace CatalogViewer
 
                 if (apply_maskbit)
                 {
-                    MaskBits &= (MaskBit)(~0x000000FF);
-                    MaskBits |= (MaskBit)(0x00000001 << DBEntry.Label);
+                    MaskBits &= ~MaskBit.Label_Bits;
+                    MaskBits |= (MaskBit)((int)MaskBit.Label_0 << DBEntry.Label);
                 }
             }
             else
@@ -258,7 +258,7 @@ namespace CatalogViewer
 
                 if (apply_maskbit)
                 {
-                    MaskBits &= (MaskBit)(~0x000000FF);
+                    MaskBits &= ~MaskBit.Label_Bits;
                     MaskBits |= MaskBit.Label_Non;
                 }
             }

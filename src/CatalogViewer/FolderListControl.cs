@@ -31,21 +31,21 @@ namespace CatalogViewer
         private void SetURI(Uri arg_uri)
         {
             _uri = arg_uri;
-            List<string>    cache = new List<string>();
+            List<string>    keywords = new List<string>();
 
             string file = Path.GetFileName(_uri.LocalPath);
 
-            string path = "";
-            string file2 = "";
-            BookUtility.GetBookInfoByFileName(file, ref file2, ref path, cache);
+            string author = "";
+            string title = "";
+            BookUtility.GetBookInfoByFileName(file, ref title, ref author, keywords);
             
-            if (path != "")
+            if (author != "")
             {
-                FolderName = path + "\n" + file2;
+                FolderName = author + "\n" + title;
             }
             else
             {
-                FolderName = file2;
+                FolderName = title;
             }
         }
     }

@@ -19,8 +19,8 @@ namespace CatalogViewer
         private readonly Mutex mutex = new Mutex();
         private readonly MemoryStream ErrorIconSource;
         private readonly List<CatalogItem> itemList = new List<CatalogItem>();
-        private BitmapImage ErrorBI;
-        private readonly List<CallbackableRequester> itemList2 = new List<CallbackableRequester>();
+        private BitmapImage ErrorImage;
+        private readonly List<CallbackableRequester> requesterList = new List<CallbackableRequester>();
         private volatile bool stopped = true; 
         private volatile bool disposed;
         private readonly Task[] workers = new Task[thread_count];
@@ -79,7 +79,7 @@ namespace CatalogViewer
         {
             paused = false;
             mutex.WaitOne();
-            itemList2.Add(item);
+            requesterList.Add(item);
             mutex.ReleaseMutex();
         }
         
@@ -87,7 +87,7 @@ namespace CatalogViewer
         {
             paused = false;
             mutex.WaitOne();
-            itemList2.AddRange(items);
+            requesterList.AddRange(items);
             mutex.ReleaseMutex();
         }
         
@@ -98,10 +98,10 @@ namespace CatalogViewer
             mutex.ReleaseMutex();
         }
 
-        public void Cancel2()
+        public void CancelRequesters()
         {
             mutex.WaitOne();
-            itemList2.Clear();
+            requesterList.Clear();
             mutex.ReleaseMutex();
         }
         
@@ -152,22 +152,22 @@ namespace CatalogViewer
 
                 mutex.WaitOne();
 
-                if (itemList.Count == 0 && itemList2.Count == 0)
+                if (itemList.Count == 0 && requesterList.Count == 0)
                 {
                     mutex.ReleaseMutex();
                     Thread.Sleep(500);
                     continue;
                 }
 
-                bool flag1 = false;
+                bool takeRequester = false;
                 if (threadid == 0)
-                    flag1 = true;
+                    takeRequester = true;
                 else if (itemList.Count == 0)
-                    flag1 = true;
-                if (flag1 && itemList2.Count > 0)
+                    takeRequester = true;
+                if (takeRequester && requesterList.Count > 0)
                 {
-                    var req = itemList2.Last();
-                    itemList2.RemoveAt(itemList2.Count - 1);
+                    var req = requesterList.Last();
+                    requesterList.RemoveAt(requesterList.Count - 1);
                     mutex.ReleaseMutex();
 
                     try
@@ -243,16 +243,16 @@ namespace CatalogViewer
         private string GetOrCreateThumbnailFile(string zip_path, string file_id)
         {
             string thumb_path = Config.v.CustomThumbnailDirectoryPath + @"\" + file_id + ".jpg";
-            string thumb_path2 = Config.v.CustomThumbnailDirectoryPath + @"\" + file_id + "-L.jpg";
-            if (!File.Exists(thumb_path) || !File.Exists(thumb_path2))
+            string large_thumb_path = Config.v.CustomThumbnailDirectoryPath + @"\" + file_id + "-L.jpg";
+            if (!File.Exists(thumb_path) || !File.Exists(large_thumb_path))
             {
                 thumb_path = Config.v.ThumbnailDirectoryPath + @"\" + file_id + ".jpg";
-                thumb_path2 = Config.v.ThumbnailDirectoryPath + @"\" + file_id + "-L.jpg";
+                large_thumb_path = Config.v.ThumbnailDirectoryPath + @"\" + file_id + "-L.jpg";
             }
 
-            if (!File.Exists(thumb_path) || !File.Exists(thumb_path2))
+            if (!File.Exists(thumb_path) || !File.Exists(large_thumb_path))
             {
-                var bi = (BitmapImage)null;
+                BitmapImage bi = null;
                 if (zip_path.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) ||
                     zip_path.EndsWith(".cbz", StringComparison.OrdinalIgnoreCase) ||
                     zip_path.EndsWith(".epub", StringComparison.OrdinalIgnoreCase))
@@ -270,8 +270,8 @@ namespace CatalogViewer
                 {
                     if (!File.Exists(thumb_path))
                         ImagingUtility.SaveBitmap(ImagingUtility.ResizeBitmap(bi, 150, 0), thumb_path, ImagingUtility.FileFromat.JPEG);
-                    if (!File.Exists(thumb_path2))
-                        ImagingUtility.SaveBitmap(ImagingUtility.ResizeBitmap(bi, 500, 0), thumb_path2, ImagingUtility.FileFromat.JPEG);
+                    if (!File.Exists(large_thumb_path))
+                        ImagingUtility.SaveBitmap(ImagingUtility.ResizeBitmap(bi, 500, 0), large_thumb_path, ImagingUtility.FileFromat.JPEG);
                 }
                 catch
                 {
@@ -286,13 +286,13 @@ namespace CatalogViewer
         private readonly object GetErrorImageLockObject = new object();
         private BitmapImage GetErrorImage(int width = 200)
         {
-            if (ErrorBI != null)
-                return ErrorBI;
+            if (ErrorImage != null)
+                return ErrorImage;
 
             lock (GetErrorImageLockObject)
             {
-                if (ErrorBI != null)
-                    return ErrorBI;
+                if (ErrorImage != null)
+                    return ErrorImage;
 
                 var bi = new BitmapImage();
                 bi.BeginInit();
@@ -302,10 +302,10 @@ namespace CatalogViewer
                 bi.StreamSource = ErrorIconSource;
                 bi.EndInit();
                 bi.Freeze();
-                ErrorBI = bi;
+                ErrorImage = bi;
             }
 
-            return ErrorBI;
+            return ErrorImage;
         }
     }
 }

@@ -33,19 +33,19 @@ namespace CatalogViewer
 
         public int ErrorCount { get; set; }
 
-        private object obj = new object();
+        private object countLock = new object();
         private bool _Completed = false;
         
         public void Progress()
         {
-            lock (obj) {
+            lock (countLock) {
                 _CurrentCount++;
             }
         }
 
         public void BadProgress()
         {
-            lock (obj) {
+            lock (countLock) {
                 _CurrentCount++; ErrorCount++;
             }
         }
