@@ -55,8 +55,8 @@ namespace NorreVo.Shelf
 			this.DataContext = this;
 			this.AllowDrop = true;
 			this.Drop += this.Item_Drop;
-			this.Drop += this.FIleDragDrop;
-			this.DragOver += this.FIleDragEnter;
+			this.Drop += this.FileDragDrop;
+			this.DragOver += this.FileDragEnter;
 		}
 
 		protected virtual void Dispose(bool disposing)
@@ -183,7 +183,7 @@ namespace NorreVo.Shelf
 
 
 		// ファイルドロップ - エンター
-		private void FIleDragEnter(object sender, DragEventArgs e)
+		private void FileDragEnter(object sender, DragEventArgs e)
 		{
 			if (e.Data.GetDataPresent(DataFormats.FileDrop, true))
 			{
@@ -193,7 +193,7 @@ namespace NorreVo.Shelf
 		}
 
 		// ファイルドロップ - ドロップ
-		private void FIleDragDrop(object sender, DragEventArgs e)
+		private void FileDragDrop(object sender, DragEventArgs e)
 		{
 			// ドロップされたファイル
 			string[] drops = e.Data.GetData(DataFormats.FileDrop) as string[];

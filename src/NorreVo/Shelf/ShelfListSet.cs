@@ -29,7 +29,7 @@ namespace NorreVo.Shelf
 				if (group.Items.Count > 0)
 				{
 					group.Name = "本棚グループ";
-					this.Groups.Add(@group);
+					this.Groups.Add(group);
 				}
 			}
 
