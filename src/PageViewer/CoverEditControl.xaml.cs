@@ -21,44 +21,39 @@ namespace PageViewer {
         public string BookID { get; set; }
 
         AdornerLayer adornerLayer;
-        TrimmingAdorner trimmAdorner;
+        TrimmingAdorner trimmingAdorner;
         public CoverEditControl() {
             this.InitializeComponent();
-            return;
         }
 
         void OnLoaded(object sender, RoutedEventArgs e) {
             this.adornerLayer = AdornerLayer.GetAdornerLayer( this.SrcImage );
-            this.trimmAdorner = new TrimmingAdorner( this.TrimBorder , this.SrcImage, this.Mask1, this.Mask2, this.Mask3, this.Mask4 );
-            adornerLayer.Add( this.trimmAdorner );
-            return;
+            this.trimmingAdorner = new TrimmingAdorner( this.TrimBorder , this.SrcImage, this.Mask1, this.Mask2, this.Mask3, this.Mask4 );
+            adornerLayer.Add( this.trimmingAdorner );
         }
 
         void SrcImageLoaded(object sender, RoutedEventArgs e) {
-            this.trimmAdorner.Reset();
-            return;
+            this.trimmingAdorner.Reset();
         }
 
         void ImageGridSizeChanged(object sender, SizeChangedEventArgs e) {
-            if (this.trimmAdorner != null) {
-                this.trimmAdorner.Reset();
+            if (this.trimmingAdorner != null) {
+                this.trimmingAdorner.Reset();
             }
-            return;
         }
         public void Show() {
             this.OkButton.IsEnabled = true;
             this.CancelButton.IsEnabled = true;
             this.Visibility = System.Windows.Visibility.Visible;
-            this.trimmAdorner.Show();
+            this.trimmingAdorner.Show();
         }
         public void Hide() {
             this.Visibility = System.Windows.Visibility.Hidden;
-            this.trimmAdorner.Hide();
+            this.trimmingAdorner.Hide();
         }
         void SetSource( BitmapImage bi ) {
             this.SrcImage.Source = bi;
-            this.trimmAdorner.Source = this.SrcImage;
-            return;
+            this.trimmingAdorner.Source = this.SrcImage;
         }
 
         void OnOK(object sender, RoutedEventArgs e) {
@@ -67,14 +62,14 @@ namespace PageViewer {
             BitmapSource trimmed;
             String bookID = this.BookID;
             String path      = Common.Config.v.CustomThumbnailDirectoryPath + @"\" + bookID + ".jpg";
-            String path_s    = Common.Config.v.CustomThumbnailDirectoryPath + @"\" + bookID + "-L.jpg";
+            String path_l    = Common.Config.v.CustomThumbnailDirectoryPath + @"\" + bookID + "-L.jpg";
             try {
-                if (this.trimmAdorner != null) {
+                if (this.trimmingAdorner != null) {
                     // trimming
-                    trimmed = this.trimmAdorner.ExecuteTrimming();
+                    trimmed = this.trimmingAdorner.ExecuteTrimming();
                     // rescale and save
                     BitmapImage trimmed_l = Rescale(trimmed, 500);
-                    this.SaveFile( trimmed_l, path_s );
+                    this.SaveFile( trimmed_l, path_l );
                     // rescale and save
                     BitmapImage trimmed_s = Rescale(trimmed_l, 150);
                     this.SaveFile( trimmed_s, path );
@@ -89,28 +84,24 @@ namespace PageViewer {
             if (this.Closed != null) {
                 this.Closed(false);
             }
-            return;
         }
         void OnCancel(object sender, RoutedEventArgs e) {
             if (this.Closed != null) {
                 this.Closed(false);
             }
-            return;
         }
 
         BitmapImage Rescale(BitmapSource bi, int width) {
             BitmapImage output = new BitmapImage();
             BitmapEncoder encoder = new BmpBitmapEncoder();
             encoder.Frames.Add( BitmapFrame.Create( bi, null, null, null ) );
-            byte[] buf=new byte[]{};
+            byte[] buf;
             using (MemoryStream stream=new MemoryStream()) {
                 encoder.Save( stream );
                 buf = stream.ToArray();
             }
-            int w;
-            int h;
-            w =   width;
-            h =   width;
+            int w = width;
+            int h = width;
             if (bi.PixelWidth > bi.PixelHeight) {
                 h = (int)(w * (((double)bi.PixelHeight) / ((double)bi.PixelWidth)));
             }else{
@@ -125,10 +116,10 @@ namespace PageViewer {
             output.EndInit();
             return output;
         }
-        void SaveFile( BitmapImage bi2, String path) {
+        void SaveFile( BitmapImage bi, String path) {
             BitmapEncoder jpgencoder = new JpegBitmapEncoder();
             using (FileStream fs = new FileStream(path, FileMode.Create)) {
-                jpgencoder.Frames.Add( BitmapFrame.Create( bi2, null, null, null ) );
+                jpgencoder.Frames.Add( BitmapFrame.Create( bi, null, null, null ) );
                 jpgencoder.Save( fs );
             }
         }

@@ -8,10 +8,9 @@ namespace PageViewer {
     /// </summary>
     public partial class FileListControl : UserControl {
         public Action<Int32> PageChanged;
-        Boolean selwrite;
+        Boolean selectingByCode;
         public FileListControl() {
             this.InitializeComponent();
-            return;
         }
         public void Init( List<EntryFileData> data ) {
             this.FileList.Items.Clear();
@@ -20,17 +19,15 @@ namespace PageViewer {
                     this.FileList.Items.Add( fd );
                 }
             }
-            return;
         }
         public void Refresh() {
             this.FileList.Items.Refresh();
-            return;
         }
         public void Select( Int32 page ) {
-            this.selwrite = true;
+            this.selectingByCode = true;
             Object curSel = FileList.SelectedItem;
             if (curSel != null && (curSel as EntryFileData).PageIndex == page) {
-                this.selwrite = false;
+                this.selectingByCode = false;
             }
             foreach (Object obj in this.FileList.Items) {
                 if ((obj as EntryFileData).PageIndex == page) {
@@ -41,11 +38,11 @@ namespace PageViewer {
                     return;
                 }
             }
-            this.selwrite = false;
+            this.selectingByCode = false;
         }
 
         private void FileList_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-            if (!this.selwrite) {
+            if (!this.selectingByCode) {
                 if (e.AddedItems.Count > 0) {
                     if (this.PageChanged != null) {
                         EntryFileData fd = e.AddedItems[0] as EntryFileData;
@@ -53,8 +50,7 @@ namespace PageViewer {
                     }
                 }
             }
-            this.selwrite = false;
-            return;
+            this.selectingByCode = false;
         }
     }
 }

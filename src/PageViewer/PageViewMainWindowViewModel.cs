@@ -11,7 +11,6 @@ namespace PageViewer {
             set {
                 this._NextBookImage = value;
                 this.OnPropertyChanged("NextBookImage");
-                return;
             }
         } private ImageSource _NextBookImage;
         public string NextBookTitle {
@@ -21,7 +20,6 @@ namespace PageViewer {
             set {
                 this._NextBookTitle = value;
                 this.OnPropertyChanged("NextBookTitle");
-                return;
             }
         } private string _NextBookTitle;
         public string NextBookAuthor {
@@ -31,7 +29,6 @@ namespace PageViewer {
             set {
                 this._NextBookAuthor = value;
                 this.OnPropertyChanged("NextBookAuthor");
-                return;
             }
         } private string _NextBookAuthor;
         public string NextBookMessage {
@@ -41,7 +38,6 @@ namespace PageViewer {
             set {
                 this._NextBookMessage = value;
                 this.OnPropertyChanged("NextBookMessage");
-                return;
             }
         } private string _NextBookMessage;
 
@@ -49,7 +45,6 @@ namespace PageViewer {
             if (this.PropertyChanged != null) {
                 this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
             }
-            return;
         }
         public event PropertyChangedEventHandler PropertyChanged;
     }

@@ -124,8 +124,7 @@ namespace PageViewer {
         //knob events
         private void HandleTop(object sender, DragDeltaEventArgs args) {
             FrameworkElement FE = (this.AdornedElement as FrameworkElement);
-            double delta;
-            delta=args.VerticalChange;
+            double delta = args.VerticalChange;
             if (FE.ActualHeight - delta < MIN_WIDTH) {
                 delta = FE.ActualHeight - MIN_WIDTH;
             }
@@ -134,12 +133,10 @@ namespace PageViewer {
             FE.Margin = NormalizeMargin( tk );
 
             ConformMask();
-            return;
         }
         private void HandleBottom(object sender, DragDeltaEventArgs args) {
             FrameworkElement FE = (this.AdornedElement as FrameworkElement);
-            double delta;
-            delta=args.VerticalChange;
+            double delta = args.VerticalChange;
             if (FE.ActualHeight + delta < MIN_WIDTH) {
                 delta = MIN_WIDTH - FE.ActualHeight;
             }
@@ -148,12 +145,10 @@ namespace PageViewer {
             FE.Margin = NormalizeMargin( tk );
 
             ConformMask();
-            return;
         }
         private void HandleLeft(object sender, DragDeltaEventArgs args) {
             FrameworkElement FE = (this.AdornedElement as FrameworkElement);
-            double delta;
-            delta=args.HorizontalChange;
+            double delta = args.HorizontalChange;
             if (FE.ActualWidth - delta < MIN_WIDTH) {
                 delta = FE.ActualWidth - MIN_WIDTH;
             }
@@ -162,12 +157,10 @@ namespace PageViewer {
             FE.Margin = NormalizeMargin( tk );
 
             ConformMask();
-            return;
         }
         private void HandleRight(object sender, DragDeltaEventArgs args) {
             FrameworkElement FE = (this.AdornedElement as FrameworkElement);
-            double delta;
-            delta=args.HorizontalChange;
+            double delta = args.HorizontalChange;
             if (FE.ActualWidth + delta < MIN_WIDTH) {
                 delta = MIN_WIDTH - FE.ActualWidth;
             }
@@ -177,7 +170,6 @@ namespace PageViewer {
 
 
             ConformMask();
-            return;
         }
 
         private void ConformMask() {
@@ -216,7 +208,6 @@ namespace PageViewer {
             this.mask2.Margin = tk_b;
             this.mask3.Margin = tk_l;
             this.mask4.Margin = tk_r;
-            return;
         }
         protected override Size ArrangeOverride( Size finalSize ) {
             double desiredWidth  = this.AdornedElement.DesiredSize.Width;
@@ -272,10 +263,8 @@ namespace PageViewer {
 
         public BitmapSource ExecuteTrimming() {
             FrameworkElement tob = this.AdornedElement as FrameworkElement;
-            FrameworkElement pnt = tob.Parent as FrameworkElement;
-            Thickness tk = new Thickness();
+            Thickness tk = tob.Margin;
             Thickness fit = CalcFitMargin();
-            tk = tob.Margin;
             double top    = tk.Top    - fit.Top;
             double bottom = tk.Bottom - fit.Bottom;
             double left   = tk.Left   - fit.Left;
