@@ -124,7 +124,7 @@ namespace CatalogViewer
             return item;
         }
 
-        public void UpdateBox(SortMode sortmode)
+        public new void UpdateBox(SortMode sortmode)
         {
             if (base.UpdateBox(sortmode))
             {

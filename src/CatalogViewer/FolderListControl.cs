@@ -208,7 +208,7 @@ namespace CatalogViewer
         {
         }
 
-        private void PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private new void PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             FolderListItem item = ((ListViewItem)sender).Content as FolderListItem;
 
